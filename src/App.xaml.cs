@@ -121,8 +121,8 @@ public partial class App : Application
                 saida = check.Kind switch
                 {
                     ListCheck.Newer => 10,
-                    ListCheck.Offline => 2,
-                    ListCheck.Refused => 1,
+                    ListCheck.Unreached => 2,
+                    ListCheck.Unavailable => 1,
                     _ => 0,
                 };
             }
