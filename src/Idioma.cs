@@ -14,6 +14,27 @@ public static class Idioma
     {
         ["already.open"] = ["O launcher já está aberto nesta pasta.", "El launcher ya está abierto en esta carpeta.",
                             "The launcher is already open in this folder."],
+        ["status"] = ["{0}: {1} jogadores online", "{0}: {1} jugadores en línea", "{0}: {1} players online"],
+        ["status.unknown"] = ["Servidor: status desconhecido", "Servidor: estado desconocido", "Server: status unknown"],
+        ["status.ports"] = [" · gateway {0} · canal {1}", " · gateway {0} · canal {1}", " · gateway {0} · channel {1}"],
+        ["port.open"] = ["aberto", "abierto", "open"],
+        ["port.closed"] = ["fechado", "cerrado", "closed"],
+        ["news"] = ["Notícias", "Noticias", "News"],
+        ["user"] = ["Usuário", "Usuario", "User name"],
+        ["password"] = ["Senha", "Contraseña", "Password"],
+        ["remember"] = ["Lembrar senha", "Recordar contraseña", "Remember password"],
+        ["play"] = ["Jogar", "Jugar", "Play"],
+        ["login.empty"] = ["Digite usuário e senha.", "Escribe usuario y contraseña.", "Type your user name and password."],
+        ["login.wait"] = ["Entrando...", "Entrando...", "Logging in..."],
+        ["email.pending"] = ["Confirme seu e-mail: a confirmação foi enviada para {0}.",
+                             "Confirma tu correo: la confirmación fue enviada a {0}.",
+                             "Confirm your e-mail: the confirmation went to {0}."],
+        ["email.resend"] = ["Reenviar e-mail", "Reenviar correo", "Resend e-mail"],
+        ["email.resent"] = ["E-mail de confirmação reenviado.", "Correo de confirmación reenviado.",
+                            "Confirmation e-mail sent again."],
+        ["update.checking"] = ["Verificando atualização...", "Buscando actualización...", "Checking for updates..."],
+        ["play.running"] = ["Jogo aberto.", "Juego abierto.", "Game running."],
+        ["play.failed"] = ["Não foi possível abrir o jogo: {0}", "No se pudo abrir el juego: {0}", "The game could not start: {0}"],
     };
 
     /// <summary>A null or unknown code follows the system's UI language, else Portuguese.</summary>

@@ -16,6 +16,12 @@ public static class Paths
 
     public static string SettingsFile => Path.Combine(UserDir, "settings.json");
 
+    /// <summary>The player's copy of config.xfs (ConfigPadrao).</summary>
+    public static string PlayerConfig => Path.Combine(UserDir, ConfigPadrao.Arquivo);
+
+    /// <summary>The graphics preset marker (PresetGrafico).</summary>
+    public static string PresetMarker => Path.Combine(UserDir, "preset.json");
+
     // In the client folder, not in UserDir: the log is written before MigrarConfig moves the old folder.
     public static string LogFile => Path.Combine(ClientDir, "launcher", "launcher.log");
 }

@@ -17,6 +17,27 @@ public static class RegraFirewall
         return codigo;
     }
 
+    /// <summary>Whether the rule is there (netsh show rule).</summary>
+    public static bool Existe() => Netsh($"advfirewall firewall show rule name=\"{Nome}\"").Codigo == 0;
+
+    /// <summary>Runs this exe with --regra-firewall, elevated, and waits for it; a refusal is logged.</summary>
+    public static bool Pedir()
+    {
+        try
+        {
+            using var p = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--regra-firewall")
+                { UseShellExecute = true, Verb = "runas", WorkingDirectory = Paths.ClientDir })!;
+            p.WaitForExit();
+            Log.Write($"firewall: elevated run exit {p.ExitCode}");
+            return p.ExitCode == 0;
+        }
+        catch (Exception ex)
+        {
+            Log.Warn("firewall: elevated run refused or failed: " + ex.Message);
+            return false;
+        }
+    }
+
     private static (int Codigo, string Saida) Netsh(string argumentos)
     {
         try

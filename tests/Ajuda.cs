@@ -64,3 +64,111 @@ public sealed class ServidorDeLista : HttpMessageHandler
             : new HttpResponseMessage(HttpStatusCode.NotFound));
     }
 }
+
+/// <summary>The account server of the tests: a loopback HttpListener that records each request and answers
+/// with the reply set for its path (404 when none).</summary>
+public sealed class ServidorLocal : IDisposable
+{
+    private readonly HttpListener _ouvinte = new();
+    public Dictionary<string, (string Tipo, byte[] Corpo)> Respostas { get; } = new();
+    public List<(string Caminho, string Corpo)> Pedidos { get; } = new();
+    public string Url { get; }
+
+    public ServidorLocal()
+    {
+        var livre = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        livre.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)livre.LocalEndpoint).Port}";
+        livre.Stop();
+        _ouvinte.Prefixes.Add(Url + "/");
+        _ouvinte.Start();
+        _ = Task.Run(Atender);
+    }
+
+    public void Json(string caminho, string json) => Respostas[caminho] = ("application/json", Encoding.UTF8.GetBytes(json));
+
+    private async Task Atender()
+    {
+        while (_ouvinte.IsListening)
+        {
+            HttpListenerContext c;
+            try { c = await _ouvinte.GetContextAsync(); } catch (Exception) { return; }
+            var caminho = c.Request.Url!.AbsolutePath;
+            lock (Pedidos) Pedidos.Add((caminho, new StreamReader(c.Request.InputStream).ReadToEnd()));
+            if (Respostas.TryGetValue(caminho, out var r))
+            {
+                c.Response.ContentType = r.Tipo;
+                c.Response.OutputStream.Write(r.Corpo);
+            }
+            else c.Response.StatusCode = 404;
+            c.Response.Close();
+        }
+    }
+
+    public void Dispose() => _ouvinte.Close();
+}
+
+/// <summary>config.xfs test data: a Root folder with autoexec.cfg and display.cfg, in the format
+/// ConfigPadrao.XfsLer reads (stored pieces, a zlib directory, no header).</summary>
+public static class Xfs
+{
+    public const string Teclas = "rangebind \"##keyboard\" \"w\" \"Forward\"\nrangebind \"##keyboard\" \"s\" \"Backward\"\n"
+        + "rangebind \"##keyboard\" \"a\" \"StrafeLeft\"\nrangebind \"##keyboard\" \"d\" \"StrafeRight\"\n";
+
+    public static string Tela(int w, int h, string nivel = "1") =>
+        $"\"screenwidth\" \"{w}\"\n\"screenheight\" \"{h}\"\n\"PerformanceLevel\" \"{nivel}\"\n\"ShadowDetail\" \"1\"\n";
+
+    public static byte[] Criar(string autoexec, string display)
+    {
+        var saida = new MemoryStream();
+        saida.Write(new byte[4]);
+        var dir = new BinaryWriter(new MemoryStream());
+        void Registro(int filhos, string nome, long off, int tamanho, byte tipo)
+        {
+            dir.Write((uint)filhos);
+            dir.Write((byte)nome.Length);
+            dir.Write(Encoding.Latin1.GetBytes(nome));
+            dir.Write((uint)off);
+            dir.Write((ushort)0);
+            dir.Write((uint)tamanho);
+            dir.Write((uint)tamanho);
+            dir.Write(tipo);
+        }
+        Registro(2, "Root", 0, 0, 0);
+        foreach (var (nome, texto) in new[] { ("autoexec.cfg", autoexec), ("display.cfg", display) })
+        {
+            var dados = Encoding.Latin1.GetBytes(texto);
+            long off = saida.Position;
+            U24(saida, 0x400000 | dados.Length);
+            saida.Write(new byte[2]);
+            saida.Write(dados);
+            Registro(0, nome, off, dados.Length, 1);
+        }
+        var cru = ((MemoryStream)dir.BaseStream).ToArray();
+        var z = new MemoryStream();
+        using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Optimal, true)) zs.Write(cru);
+        int trailer = (int)saida.Position;
+        saida.WriteByte(0);
+        U24(saida, cru.Length);
+        U24(saida, (int)z.Length);
+        saida.Write(z.ToArray());
+        var b = saida.ToArray();
+        BitConverter.GetBytes((uint)trailer).CopyTo(b, 0);
+        return b;
+    }
+
+    private static void U24(Stream s, int v)
+    {
+        s.WriteByte((byte)v);
+        s.WriteByte((byte)(v >> 8));
+        s.WriteByte((byte)(v >> 16));
+    }
+}
+
+internal static class Inicio
+{
+    // The user folder (Paths.UserDir) of the tests is a temporary one, not the home of whoever runs them.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void PastaDoUsuario() =>
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("wh-config-").FullName);
+}

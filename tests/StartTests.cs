@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -113,24 +112,15 @@ public class FirewallTests
         finally { Environment.SetEnvironmentVariable("PATH", antes); }
     }
 
-    private static int Mostrar()
-    {
-        using var show = Process.Start(new ProcessStartInfo("netsh", "advfirewall firewall show rule name=" + RegraFirewall.Nome)
-            { RedirectStandardOutput = true })!;
-        show.StandardOutput.ReadToEnd();
-        show.WaitForExit();
-        return show.ExitCode;
-    }
-
     [Fact]
     public void RegraFirewall_ElevatedRunCreatesTheRuleForTheClient() => ComNetsh(() =>
     {
         var log = new List<string>();
-        Assert.Equal(1, Mostrar());
+        Assert.False(RegraFirewall.Existe());
 
         Assert.Equal(0, RegraFirewall.CriarElevado(log.Add));
 
-        Assert.Equal(0, Mostrar());
+        Assert.True(RegraFirewall.Existe());
         Assert.Contains("netsh exit 0", Assert.Single(log));
         Assert.Contains($"{RegraFirewall.Nome}\t{Path.Combine(Paths.ClientDir, "wolf.exe")}",
             File.ReadAllText(Environment.GetEnvironmentVariable("NETSH_STUB_RULES")!));
