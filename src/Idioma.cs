@@ -35,6 +35,23 @@ public static class Idioma
         ["update.checking"] = ["Verificando atualização...", "Buscando actualización...", "Checking for updates..."],
         ["play.running"] = ["Jogo aberto.", "Juego abierto.", "Game running."],
         ["play.failed"] = ["Não foi possível abrir o jogo: {0}", "No se pudo abrir el juego: {0}", "The game could not start: {0}"],
+        ["register"] = ["Criar conta", "Crear cuenta", "Create account"],
+        ["register.send"] = ["Cadastrar", "Registrarse", "Register"],
+        ["register.ok"] = ["Conta criada.", "Cuenta creada.", "Account created."],
+        ["back"] = ["Voltar", "Volver", "Back"],
+        ["invite"] = ["Convite", "Invitación", "Invite"],
+        ["country"] = ["País", "País", "Country"],
+        ["email"] = ["E-mail", "Correo", "E-mail"],
+        ["email2"] = ["Repita o e-mail", "Repite el correo", "E-mail again"],
+        ["logs.send"] = ["Enviar logs", "Enviar registros", "Send logs"],
+        ["logs.empty"] = ["Não há logs para enviar.", "No hay registros para enviar.", "There are no logs to send."],
+        ["logs.sent"] = ["Logs enviados.", "Registros enviados.", "Logs sent."],
+        ["window"] = ["Modo janela", "Modo ventana", "Window mode"],
+        ["preset"] = ["Gráficos", "Gráficos", "Graphics"],
+        ["preset.auto"] = ["Automático", "Automático", "Automatic"],
+        ["preset.done"] = ["Gráficos {0} em {1}x{2}.", "Gráficos {0} en {1}x{2}.", "Graphics {0} at {1}x{2}."],
+        ["preset.failed"] = ["Gráficos não aplicados: {0}", "Gráficos no aplicados: {0}", "Graphics not applied: {0}"],
+        ["language"] = ["Idioma", "Idioma", "Language"],
     };
 
     /// <summary>A null or unknown code follows the system's UI language, else Portuguese.</summary>

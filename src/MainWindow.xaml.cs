@@ -29,6 +29,10 @@ public partial class MainWindow : Window
         Usuario.Text = s.Username;
         Lembrar.IsChecked = s.RememberPassword;
         if (s.RememberPassword) Senha.Password = s.Password;
+        Pais.ItemsSource = Countries.All;
+        ModoJanela.IsChecked = LobbyJanela.Ligado(Paths.ClientDir);
+        IdiomaCombo.SelectedIndex = Array.IndexOf(Idioma.Codigos, Idioma.Atual);
+        IdiomaCombo.SelectionChanged += (_, _) => TrocarIdioma();
         AplicarTextos();
         RotuloAmbiente.Text = Ambiente.Rotulo(_config.ServerHost, Ambiente.VersaoLocal(Paths.ClientDir), Paths.ClientDir);
         Closed += (_, _) => InstanciaUnica.Soltar();
@@ -46,6 +50,31 @@ public partial class MainWindow : Window
         Lembrar.Content = Idioma.T("remember");
         Jogar.Content = Idioma.T("play");
         Reenviar.Content = Idioma.T("email.resend");
+        AbrirCadastro.Content = Idioma.T("register");
+        CadUsuarioRotulo.Text = Idioma.T("user");
+        CadSenhaRotulo.Text = Idioma.T("password");
+        ConviteRotulo.Text = Idioma.T("invite");
+        PaisRotulo.Text = Idioma.T("country");
+        EmailRotulo.Text = Idioma.T("email");
+        Email2Rotulo.Text = Idioma.T("email2");
+        Cadastrar.Content = Idioma.T("register.send");
+        Voltar.Content = Idioma.T("back");
+        ModoJanela.Content = Idioma.T("window");
+        PresetRotulo.Text = Idioma.T("preset");
+        PresetAuto.Content = Idioma.T("preset.auto");
+        IdiomaRotulo.Text = Idioma.T("language");
+        EnviarLogs.Content = Idioma.T("logs.send");
+    }
+
+    private void TrocarIdioma()
+    {
+        string codigo = Idioma.Codigos[IdiomaCombo.SelectedIndex];
+        Idioma.Definir(codigo);
+        var s = UserSettings.Load();
+        s.Language = codigo;
+        s.Save();
+        AplicarTextos();
+        _ = StatusAsync();
     }
 
     private async Task StatusAsync()
@@ -158,11 +187,7 @@ public partial class MainWindow : Window
         var maquina = new Lazy<PresetGrafico.Maquina>(Maquina);
         ConfigPadrao.Garantir(Paths.ClientDir, Paths.PlayerConfig, resolucaoOk).ForEach(Log.Write);
         PresetGrafico.PrimeiroAcesso(Paths.ClientDir, Paths.PresetMarker, () => maquina.Value, resolucaoOk).ForEach(Log.Write);
-        string? placa = maquina.Value.Placas.OrderByDescending(p => p.VramBytes).FirstOrDefault()?.Nome;
-        await _api.DiagAsync(usuario, "abrir", Diagnostico.Abrir(VersaoLauncher, Ambiente.VersaoLocal(Paths.ClientDir),
-            Ambiente.ShaCurto(Path.Combine(Paths.ClientDir, "steam_api.dll")), Ambiente.Codigo(_config.ServerHost),
-            _atualizacao?.Verified ?? false, _atualizacao?.Repaired ?? 0, firewall,
-            ConfigPadrao.Ler(ConfigXfs), ConfigPadrao.Video(ConfigXfs), placa));
+        await _api.DiagAsync(usuario, "abrir", Resumo(firewall, maquina.Value));
 
         Process jogo;
         try
@@ -189,6 +214,91 @@ public partial class MainWindow : Window
         Mensagem.Text = "";
         WindowState = WindowState.Normal;
         Activate();
+    }
+
+    // The opening summary of Diagnostico, as of now.
+    private Dictionary<string, object> Resumo(bool firewall, PresetGrafico.Maquina maquina) =>
+        Diagnostico.Abrir(VersaoLauncher, Ambiente.VersaoLocal(Paths.ClientDir),
+            Ambiente.ShaCurto(Path.Combine(Paths.ClientDir, "steam_api.dll")), Ambiente.Codigo(_config.ServerHost),
+            _atualizacao?.Verified ?? false, _atualizacao?.Repaired ?? 0, firewall,
+            ConfigPadrao.Ler(ConfigXfs), ConfigPadrao.Video(ConfigXfs),
+            maquina.Placas.OrderByDescending(p => p.VramBytes).FirstOrDefault()?.Nome);
+
+    private void AbrirCadastro_Click(object sender, RoutedEventArgs e) => MostrarCadastro(true);
+
+    private void Voltar_Click(object sender, RoutedEventArgs e) => MostrarCadastro(false);
+
+    private void MostrarCadastro(bool cadastro)
+    {
+        Cadastro.Visibility = cadastro ? Visibility.Visible : Visibility.Collapsed;
+        Login.Visibility = cadastro ? Visibility.Collapsed : Visibility.Visible;
+        Mensagem.Text = "";
+        Reenviar.Visibility = Visibility.Collapsed;
+    }
+
+    private async void Cadastrar_Click(object sender, RoutedEventArgs e)
+    {
+        Cadastrar.IsEnabled = false;
+        try
+        {
+            ApiResult r = await _api.RegisterAsync(CadUsuario.Text.Trim(), CadSenha.Password, Convite.Text.Trim(),
+                Pais.SelectedValue as string, Email.Text.Trim(), Email2.Text.Trim());
+            Mensagem.Text = !r.Ok ? r.Error ?? ""
+                : r.EmailPendente ? Idioma.T("register.ok") + " " + string.Format(Idioma.T("email.pending"), r.EmailMascarado)
+                : Idioma.T("register.ok");
+        }
+        finally { Cadastrar.IsEnabled = true; }
+    }
+
+    private async void EnviarLogs_Click(object sender, RoutedEventArgs e)
+    {
+        string usuario = Usuario.Text.Trim(), senha = Senha.Password;
+        if (usuario.Length == 0 || senha.Length == 0)
+        {
+            Mensagem.Text = Idioma.T("login.empty");
+            return;
+        }
+        EnviarLogs.IsEnabled = false;
+        try
+        {
+            var pacote = await Task.Run(() => EnvioLogs.Montar(Paths.ClientDir, Paths.LogFile, Resumo(RegraFirewall.Existe(), Maquina())));
+            if (pacote.Vazio)
+            {
+                Mensagem.Text = Idioma.T("logs.empty");
+                return;
+            }
+            ApiResult r = await _api.SendLogsAsync(usuario, senha, pacote);
+            Log.Write(r.Ok ? "logs sent" : "logs not sent: " + r.Error);
+            Mensagem.Text = r.Ok ? Idioma.T("logs.sent") : r.Error ?? "";
+        }
+        finally { EnviarLogs.IsEnabled = true; }
+    }
+
+    private void ModoJanela_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            LobbyJanela.Gravar(Paths.ClientDir, ModoJanela.IsChecked == true);
+            Log.Write("window mode: " + (ModoJanela.IsChecked == true ? "on" : "off"));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Log.Warn("window mode not saved: " + ex.Message);
+            Mensagem.Text = ex.Message;
+            ModoJanela.IsChecked = LobbyJanela.Ligado(Paths.ClientDir);
+        }
+    }
+
+    private async void Preset_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        int i = PresetCombo.SelectedIndex;
+        if (i < 0) return;
+        PresetGrafico.Preset? escolha = i == 0 ? null : (PresetGrafico.Preset)(i - 1);
+        var (preset, (w, h), erro) = await Task.Run(() =>
+            PresetGrafico.Escolher(Paths.ClientDir, Paths.PresetMarker, escolha, Maquina, ResolucaoOk));
+        Log.Write(erro is null ? $"preset: {preset} {w}x{h}" : "preset: " + erro);
+        Mensagem.Text = erro is null ? string.Format(Idioma.T("preset.done"), preset, w, h)
+                                     : string.Format(Idioma.T("preset.failed"), erro);
     }
 
     // The machine for the graphics preset: video cards (WMI), RAM and the screen's current mode.

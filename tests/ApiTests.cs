@@ -78,23 +78,4 @@ public class ApiTests
         Assert.Equal((true, false), await ServerProbe.CheckAsync("127.0.0.1", ((IPEndPoint)aberta.LocalEndpoint).Port, portaFechada));
         aberta.Stop();
     }
-
-    [Fact]
-    public void UserSettings_SavedAndLoadedWithoutThePassword()
-    {
-        Assert.Equal(Path.Combine(Paths.UserDir, "settings.json"), Paths.SettingsFile);
-        var s = UserSettings.Load();
-        s.Username = "ana";
-        s.RememberPassword = false;
-        s.Password = "";
-        s.Language = "es";
-        s.Save();
-
-        var lido = UserSettings.Load();
-
-        Assert.Equal(("ana", false, null, "", "es"), (lido.Username, lido.RememberPassword, lido.PasswordProtected, lido.Password, lido.Language));
-        Assert.False(JsonDocument.Parse(File.ReadAllText(Paths.SettingsFile)).RootElement.TryGetProperty("Password", out _));
-        File.WriteAllText(Paths.SettingsFile, "{ruim");
-        Assert.Equal("", UserSettings.Load().Username);
-    }
 }

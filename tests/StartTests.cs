@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -78,6 +79,27 @@ public class StartTests
         Assert.Contains(Idioma.Atual, Idioma.Codigos);
         Idioma.Definir("pt");
         Assert.Equal("O launcher já está aberto nesta pasta.", Idioma.T("already.open"));
+    }
+
+    [Fact]
+    public void Language_ChosenAndKeptInSettingsWithoutThePassword()
+    {
+        Assert.Equal(Path.Combine(Paths.UserDir, "settings.json"), Paths.SettingsFile);
+        var s = UserSettings.Load();
+        s.Username = "ana";
+        s.RememberPassword = false;
+        s.Password = "";
+        s.Language = "es";
+        s.Save();
+
+        var lido = UserSettings.Load();
+
+        Assert.Equal(("ana", false, null, "", "es"), (lido.Username, lido.RememberPassword, lido.PasswordProtected, lido.Password, lido.Language));
+        Idioma.Definir(lido.Language);
+        Assert.Equal("Jugar", Idioma.T("play"));
+        Assert.False(JsonDocument.Parse(File.ReadAllText(Paths.SettingsFile)).RootElement.TryGetProperty("Password", out _));
+        File.WriteAllText(Paths.SettingsFile, "{ruim");
+        Assert.Equal("", UserSettings.Load().Username);
     }
 
     [Fact]
