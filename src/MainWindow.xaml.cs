@@ -136,14 +136,18 @@ public partial class MainWindow : Window
             _ = Task.Run(() => NomeLauncher.RenomearAtalhos(self, Log.Write));
     }
 
-    private async void Jogar_Click(object sender, RoutedEventArgs e)
+    // The user name and password typed; null, with a message, when either is missing.
+    private (string Usuario, string Senha)? Credenciais()
     {
         string usuario = Usuario.Text.Trim(), senha = Senha.Password;
-        if (usuario.Length == 0 || senha.Length == 0)
-        {
-            Mensagem.Text = Idioma.T("login.empty");
-            return;
-        }
+        if (usuario.Length > 0 && senha.Length > 0) return (usuario, senha);
+        Mensagem.Text = Idioma.T("login.empty");
+        return null;
+    }
+
+    private async void Jogar_Click(object sender, RoutedEventArgs e)
+    {
+        if (Credenciais() is not (string usuario, string senha)) return;
         Jogar.IsEnabled = false;
         Reenviar.Visibility = Visibility.Collapsed;
         Mensagem.Text = Idioma.T("login.wait");
@@ -252,12 +256,7 @@ public partial class MainWindow : Window
 
     private async void EnviarLogs_Click(object sender, RoutedEventArgs e)
     {
-        string usuario = Usuario.Text.Trim(), senha = Senha.Password;
-        if (usuario.Length == 0 || senha.Length == 0)
-        {
-            Mensagem.Text = Idioma.T("login.empty");
-            return;
-        }
+        if (Credenciais() is not (string usuario, string senha)) return;
         EnviarLogs.IsEnabled = false;
         try
         {
