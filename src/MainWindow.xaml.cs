@@ -20,6 +20,9 @@ public partial class MainWindow : Window
 
     private string ConfigXfs => Path.Combine(Paths.ClientDir, ConfigPadrao.Arquivo);
 
+    // The short hash of steam_api.dll on disk, for the login attestation and the diagnostics.
+    private static string? SteamApiSha => Ambiente.ShaCurto(Path.Combine(Paths.ClientDir, "steam_api.dll"));
+
     public MainWindow()
     {
         InitializeComponent();
@@ -155,7 +158,7 @@ public partial class MainWindow : Window
         {
             ApiResult r = _atualizacao is { } a
                 ? await _api.LoginAsync(usuario, senha, new ClientAttestation(Ambiente.VersaoLocal(Paths.ClientDir) ?? "",
-                    VersaoLauncher, a.Verified, a.Repaired, Ambiente.ShaCurto(Path.Combine(Paths.ClientDir, "steam_api.dll")) ?? "",
+                    VersaoLauncher, a.Verified, a.Repaired, SteamApiSha ?? "",
                     Ambiente.Codigo(_config.ServerHost)))
                 : await _api.LoginAsync(usuario, senha);
             if (r.Ok)
@@ -223,7 +226,7 @@ public partial class MainWindow : Window
     // The opening summary of Diagnostico, as of now.
     private Dictionary<string, object> Resumo(bool firewall, PresetGrafico.Maquina maquina) =>
         Diagnostico.Abrir(VersaoLauncher, Ambiente.VersaoLocal(Paths.ClientDir),
-            Ambiente.ShaCurto(Path.Combine(Paths.ClientDir, "steam_api.dll")), Ambiente.Codigo(_config.ServerHost),
+            SteamApiSha, Ambiente.Codigo(_config.ServerHost),
             _atualizacao?.Verified ?? false, _atualizacao?.Repaired ?? 0, firewall,
             ConfigPadrao.Ler(ConfigXfs), ConfigPadrao.Video(ConfigXfs),
             maquina.Placas.OrderByDescending(p => p.VramBytes).FirstOrDefault()?.Nome);
