@@ -12,8 +12,8 @@ namespace Fenviria.Launcher;
 // monta o resumo: sem caminho de usuário e sem IP.
 public static class Diagnostico
 {
-    // Bloco de um login: quantos AFK reconectaram, o FPS e o ping informados
-    // por último no log e os erros do wtnet.
+    // Bloco de um login: quantos AFK reconectaram, o menor FPS e o maior ping
+    // informados no log e os erros do wtnet.
     public static Dictionary<string, object> ResumoWtnet(string texto)
     {
         int afk = 0;
@@ -30,9 +30,9 @@ public static class Diagnostico
             if (l.Length == 0) continue;
             if (l.StartsWith("AFK", StringComparison.OrdinalIgnoreCase)) afk++;
             var fps = l is null ? null : Fps.Match(l);
-            if (fps is not null && fps.Success) fpsMin = int.Parse(fps.Groups[1].Value);
+            if (fps is not null && fps.Success) fpsMin = Math.Min(fpsMin ?? int.MaxValue, int.Parse(fps.Groups[1].Value));
             var p = l is null ? null : Ping.Match(l);
-            if (p is not null && p.Success) pingMax = int.Parse(p.Groups[1].Value);
+            if (p is not null && p.Success) pingMax = Math.Max(pingMax ?? int.MinValue, int.Parse(p.Groups[1].Value));
             // A line with a level counts as an error whenever the level is not INFO, so WARN lines
             // count too. A line with no level needs an error keyword, and lines starting with
             // "Patch " never count.

@@ -145,11 +145,11 @@ public class PlayTests
             new ConfigPadrao.Estado(4, true, 1600, 900), " ", @"C:\Users\ana\placa");
         Assert.Equal(["ambiente", "arquivos_ok", "reparados", "firewall", "launcher", "versao", "config_teclas", "config_resolucao"], abrir.Keys);
 
-        var wtnet = string.Join("\n", new[] { "[INFO] AFK reconectou", "[INFO] FPS: 60 Ping: 80 ms", "[INFO] FPS: 45",
+        var wtnet = string.Join("\n", new[] { "[INFO] AFK reconectou", "[INFO] FPS: 20 Ping: 80 ms", "[INFO] FPS: 45 Ping: 40 ms",
             "Patch failed", "conexao falhou com 10.0.0.5", "[ERROR] C:\\Users\\ana\\x", "[ERROR] HANG mundo", "[WARN] e1",
             "[WARN] e2", "[WARN] e3", "[WARN] e4", "[ERROR] EXC NullReference" }.Select(l => "[10:00:00.000] " + l)) + "\n";
         var r = Diagnostico.ResumoWtnet(wtnet);
-        Assert.Equal((1, 45, 80), ((int)r["afk"], (int)r["fps"], (int)r["ping"]));
+        Assert.Equal((1, 20, 80), ((int)r["afk"], (int)r["fps"], (int)r["ping"]));
         Assert.Equal(["e2", "e3", "e4", "HANG mundo", "EXC NullReference"], (List<string>)r["erros"]);
         Assert.Equal(["afk"], Diagnostico.ResumoWtnet("").Keys);
 

@@ -2,6 +2,7 @@ using System.Diagnostics;
 
 namespace Fenviria.Launcher.Tests;
 
+[Collection("PATH")]
 public class RenameTests
 {
     [Fact]

@@ -115,6 +115,7 @@ public class StartTests
 }
 
 /// <summary>The firewall rule through stubs/netsh, the stand-in for Windows' netsh.</summary>
+[Collection("PATH")] // changes PATH, so never beside RenameTests' process
 public class FirewallTests
 {
     internal static string Stubs()

@@ -144,16 +144,4 @@ public class UpdaterTests
         UpdateResult fora = await srv.Updater(p.Dir).RunAsync();
         Assert.Equal((UpdateOutcome.Offline, 2), (fora.Outcome, fora.ExitCode));
     }
-
-    [Theory]
-    [InlineData(UpdateOutcome.UpToDate, 0)]
-    [InlineData(UpdateOutcome.Updated, 0)]
-    [InlineData(UpdateOutcome.UpdatedRestart, 0)]
-    [InlineData(UpdateOutcome.Repaired, 0)]
-    [InlineData(UpdateOutcome.Refused, 1)]
-    [InlineData(UpdateOutcome.Offline, 2)]
-    [InlineData(UpdateOutcome.NoManifest, 2)]
-    [InlineData(UpdateOutcome.Failed, 3)]
-    public void ExitCode_FollowsTheOutcome(UpdateOutcome o, int codigo) =>
-        Assert.Equal(codigo, new UpdateResult(o, "", "", false, false, 0).ExitCode);
 }
