@@ -59,18 +59,17 @@ public static class ConfigPadrao
          {
             if (!linha.TrimStart().StartsWith("rangebind \"##keyboard\"", StringComparison.OrdinalIgnoreCase))
                continue;
-            // The first two quoted values are the bind name and the device, so only the ones after
+            // The first two quoted values are the device and the bind name, so only the ones after
             // them count as keys.
             var aspas = Regex.Matches(linha, "\"([^\"]*)\"")
                              .Select(m => m.Groups[1].Value)
-                             .Skip(2)
                              .ToList();
             // A keyboard line with no keys still appears when only the joystick is bound, and must
             // not count toward the total.
-            if (aspas.Count == 0)
+            if (aspas.Count <= 2)
                continue; // bind without keys (only the joystick)
             teclado++;
-            visto.UnionWith(aspas);
+            visto.Add(aspas[1]);
          }
       }
 

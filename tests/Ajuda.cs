@@ -112,8 +112,8 @@ public sealed class ServidorLocal : IDisposable
 /// ConfigPadrao.XfsLer reads (stored pieces, a zlib directory, no header).</summary>
 public static class Xfs
 {
-    public const string Teclas = "rangebind \"##keyboard\" \"w\" \"Forward\"\nrangebind \"##keyboard\" \"s\" \"Backward\"\n"
-        + "rangebind \"##keyboard\" \"a\" \"StrafeLeft\"\nrangebind \"##keyboard\" \"d\" \"StrafeRight\"\n";
+    public const string Teclas = "rangebind \"##keyboard\" \"Forward\" \"w\"\nrangebind \"##keyboard\" \"Backward\" \"s\"\n"
+        + "rangebind \"##keyboard\" \"StrafeLeft\" \"a\"\nrangebind \"##keyboard\" \"StrafeRight\" \"d\"\n";
 
     public static string Tela(int w, int h, string nivel = "1") =>
         $"\"screenwidth\" \"{w}\"\n\"screenheight\" \"{h}\"\n\"PerformanceLevel\" \"{nivel}\"\n\"ShadowDetail\" \"1\"\n";
