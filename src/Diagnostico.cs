@@ -29,10 +29,10 @@ public static class Diagnostico
             if (nivel.Success) l = l[nivel.Length..];   // tira o [ERROR] do início
             if (l.Length == 0) continue;
             if (l.StartsWith("AFK", StringComparison.OrdinalIgnoreCase)) afk++;
-            var fps = l is null ? null : Fps.Match(l);
-            if (fps is not null && fps.Success) fpsMin = Math.Min(fpsMin ?? int.MaxValue, int.Parse(fps.Groups[1].Value));
-            var p = l is null ? null : Ping.Match(l);
-            if (p is not null && p.Success) pingMax = Math.Max(pingMax ?? int.MinValue, int.Parse(p.Groups[1].Value));
+            var fps = Fps.Match(l);
+            if (fps.Success) fpsMin = Math.Min(fpsMin ?? int.MaxValue, int.Parse(fps.Groups[1].Value));
+            var p = Ping.Match(l);
+            if (p.Success) pingMax = Math.Max(pingMax ?? int.MinValue, int.Parse(p.Groups[1].Value));
             // A line with a level counts as an error whenever the level is not INFO, so WARN lines
             // count too. A line with no level needs an error keyword, and lines starting with
             // "Patch " never count.
