@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 namespace Fenviria.Launcher;
 
@@ -180,7 +182,7 @@ public static class NomeLauncher
         // never retargets shortcuts away from itself or tries to delete its own file.
         if (EhAntigo(selfPath)) return 0;
         var dir = Path.GetDirectoryName(Path.GetFullPath(selfPath));
-        var povo = Antigos.Select(a => Path.Combine(dir, a)).ToList();
+        var exesAntigos = Antigos.Select(a => Path.Combine(dir, a)).ToList();
         var trocados = 0;
         object shell = null;
         // Both delegates share the one local `shell`. `Com` creates WScript.Shell on first use and
@@ -216,7 +218,7 @@ public static class NomeLauncher
                 try
                 {
                     alvo = lerAlvo(lnk);
-                    // The target is made a full path so it can be compared with `povo` and
+                    // The target is made a full path so it can be compared with `exesAntigos` and
                     // `desinstalador`, which are built from the full install folder. An empty
                     // target stays empty, matches neither, and is skipped.
                     if (!string.IsNullOrEmpty(alvo)) alvo = Path.GetFullPath(alvo);
@@ -238,7 +240,7 @@ public static class NomeLauncher
                     // setting the icon fails.
                     continue;
                 }
-                if (!povo.Any(a => string.Equals(alvo, a, StringComparison.OrdinalIgnoreCase))) continue;
+                if (!exesAntigos.Any(a => string.Equals(alvo, a, StringComparison.OrdinalIgnoreCase))) continue;
                 try
                 {
                     // The new target is `selfPath` exactly as given, not its full path.
@@ -253,9 +255,9 @@ public static class NomeLauncher
             }
         }
         if (shell is not null && OperatingSystem.IsWindows())
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+            Marshal.FinalReleaseComObject(shell);
         // Leftovers of the set (and a ".old" if one was moved instead of deleted).
-        var leftovers = povo.SelectMany(a => new[] { a, a + ".old" });
+        var leftovers = exesAntigos.SelectMany(a => new[] { a, a + ".old" });
         // Each leftover gets up to 20 tries, 250 ms apart, so about 5 seconds per file while the
         // handing-over process exits. Files still locked after that are left in place without a
         // log line.
@@ -294,7 +296,7 @@ public static class NomeLauncher
         try { Limpeza.Wait(TimeSpan.FromSeconds(30)); }
         catch (Exception) { }
         var dir = Path.GetDirectoryName(Path.GetFullPath(selfPath));
-        var povo = new[] { Path.GetFullPath(selfPath), Path.Combine(dir, "unins000.exe") };
+        var nossos = new[] { Path.GetFullPath(selfPath), Path.Combine(dir, "unins000.exe") };
         object shell = null;
         lerAlvo ??= lnk => (string)Com(ref shell, lnk, null);
         var renomeados = 0;
@@ -332,7 +334,7 @@ public static class NomeLauncher
                 }
                 catch (Exception) { continue; }
                 // Ours: points at this exe or at its uninstaller.
-                if (alvo is null || !povo.Any(n => string.Equals(alvo, n, StringComparison.OrdinalIgnoreCase))) continue;
+                if (alvo is null || !nossos.Any(n => string.Equals(alvo, n, StringComparison.OrdinalIgnoreCase))) continue;
                 var onde = Path.GetDirectoryName(lnk);
                 // A subfolder is collected only when it holds one of our shortcuts, whatever that
                 // shortcut is called. Folders of other programs are never renamed.
@@ -365,16 +367,16 @@ public static class NomeLauncher
             // carry their new names.
             foreach (var sub in subpastas)
             {
-                var novaPasta = Path.GetFileName(sub);
-                if (!TemNomeAntigo(novaPasta)) continue;
-                var destino = Path.Combine(Path.GetDirectoryName(sub), TrocarNome(novaPasta));
+                var nomePasta = Path.GetFileName(sub);
+                if (!TemNomeAntigo(nomePasta)) continue;
+                var destino = Path.Combine(Path.GetDirectoryName(sub), TrocarNome(nomePasta));
                 try
                 {
                     if (!Directory.Exists(destino))
                     {
                         Directory.Move(sub, destino);
                         renomeados++;
-                        log?.Invoke("rename: folder " + novaPasta + " -> " + Path.GetFileName(destino));
+                        log?.Invoke("rename: folder " + nomePasta + " -> " + Path.GetFileName(destino));
                     }
                     else
                     {
@@ -389,17 +391,17 @@ public static class NomeLauncher
                         }
                         if (!Directory.EnumerateFileSystemEntries(sub).Any()) Directory.Delete(sub);
                         renomeados++;
-                        log?.Invoke("rename: folder " + novaPasta + " merged into " + Path.GetFileName(destino));
+                        log?.Invoke("rename: folder " + nomePasta + " merged into " + Path.GetFileName(destino));
                     }
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
-                    log?.Invoke("rename: folder " + novaPasta + ": " + ex.Message);
+                    log?.Invoke("rename: folder " + nomePasta + ": " + ex.Message);
                 }
             }
         }
         if (shell is not null && OperatingSystem.IsWindows())
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+            Marshal.FinalReleaseComObject(shell);
         return renomeados;
     }
 
@@ -408,9 +410,7 @@ public static class NomeLauncher
     /// Hunt.lnk" becomes "WolfHunter.lnk", and "wolfthehunt-reboot" also becomes "WolfHunter".
     /// </summary>
     private static string TrocarNome(string s) =>
-        NomesVisiveisAntigos.Aggregate(s, (r, a) => System.Text.RegularExpressions.Regex.Replace(
-            r, System.Text.RegularExpressions.Regex.Escape(a), NomeVisivel,
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase));
+        NomesVisiveisAntigos.Aggregate(s, (r, a) => Regex.Replace(r, Regex.Escape(a), NomeVisivel, RegexOptions.IgnoreCase));
 
     /// <summary>
     /// Renames the DisplayName of the current user's uninstall entry whose
@@ -480,7 +480,7 @@ public static class NomeLauncher
         finally
         {
             // Each shortcut object is released even when reading or saving throws.
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(atalho);
+            Marshal.FinalReleaseComObject(atalho);
         }
     }
 
@@ -507,7 +507,7 @@ public static class NomeLauncher
         }
         finally
         {
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(atalho);
+            Marshal.FinalReleaseComObject(atalho);
         }
     }
 }
