@@ -1,4 +1,6 @@
 using System.IO;
+using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace Fenviria.Launcher;
@@ -102,12 +104,12 @@ public static class PresetGrafico
         foreach (var nome in new[] { @"Root\autoexec.cfg", @"Root\display.cfg" })
         {
             if (!arq.TryGetValue(nome, out var d)) continue;
-            var t = System.Text.Encoding.Latin1.GetString(d);
+            var t = Encoding.Latin1.GetString(d);
             // display.cfg only has existing keys rewritten. autoexec.cfg also gets missing keys
             // appended.
             var soExistente = nome.EndsWith("display.cfg", StringComparison.OrdinalIgnoreCase);
             foreach (var (k, v) in chaves) t = Trocar(t, k, v, soExistente);
-            novo[nome] = System.Text.Encoding.Latin1.GetBytes(t);
+            novo[nome] = Encoding.Latin1.GetBytes(t);
         }
         return ConfigPadrao.XfsTrocar(xfs, novo);
     }
@@ -145,7 +147,7 @@ public static class PresetGrafico
         foreach (var nome in new[] { @"Root\display.cfg", @"Root\autoexec.cfg" })
         {
             if (!arq.TryGetValue(nome, out var d)) continue;
-            var m = Regex.Match(System.Text.Encoding.Latin1.GetString(d),
+            var m = Regex.Match(Encoding.Latin1.GetString(d),
                 "^\"" + Regex.Escape(chave) + "\" \"([^\"]*)\"", RegexOptions.Multiline | RegexOptions.IgnoreCase);
             if (m.Success) return m.Groups[1].Value;
         }
@@ -161,23 +163,23 @@ public static class PresetGrafico
     {
         var log = new List<string>();
         var feito = LerMarcador(marcador);
-        // Markers at revision 2 or later, including an unreadable marker, end here with nothing
-        // touched.
-        if (feito != null && feito.Revisao >= 2) return log;
-        var cfg = Path.Combine(clientDir, "config.xfs");
-        var fabrica = Path.Combine(clientDir, "config.default.xfs");
+        // Markers at the current revision or later, including an unreadable marker, end here with
+        // nothing touched.
+        if (feito != null && feito.Revisao >= RevisaoAtual) return log;
+        var cfg = Path.Combine(clientDir, ConfigPadrao.Arquivo);
+        var fabrica = Path.Combine(clientDir, ConfigPadrao.Padrao);
         try
         {
             if (!File.Exists(cfg) || !File.Exists(fabrica)) { log.Add("PRESET nao aplicado: config.xfs ou config.default.xfs faltando"); return log; }
             var atual = File.ReadAllBytes(cfg);
-            var hoje = File.ReadAllBytes(fabrica);
+            var deFabrica = File.ReadAllBytes(fabrica);
             string onde;
             if (feito != null) // marcador de revisao anterior: escolhe de novo so se ainda for de fabrica
             {
                 // An older marker is only reapplied when it says "jogador" and resolution and
                 // PerformanceLevel still match the factory file. Otherwise it is rewritten at the
                 // current revision, so this check runs only once.
-                if (feito.Preset != "jogador" || !GraficoDeFabrica(atual, hoje))
+                if (feito.Preset != "jogador" || !GraficoDeFabrica(atual, deFabrica))
                 {
                     Marcar(marcador, feito.Preset, feito.Motivo + " (revisao 2: nada mudado)");
                     log.Add($"PRESET revisao 2: nada mudado (marcado {feito.Preset}, resolucao {ConfigPadrao.Ler(atual)?.Resolucao})");
@@ -189,7 +191,7 @@ public static class PresetGrafico
             {
                 // Any byte difference from the factory file counts as a player edit. The marker is
                 // written so later launches don't retry.
-                if (!atual.AsSpan().SequenceEqual(hoje)) { Marcar(marcador, "jogador", "config.xfs ja tinha as opcoes do jogador"); log.Add("PRESET nao aplicado: config.xfs ja e do jogador (marcado, nao volta a tentar)"); return log; }
+                if (!atual.AsSpan().SequenceEqual(deFabrica)) { Marcar(marcador, "jogador", "config.xfs ja tinha as opcoes do jogador"); log.Add("PRESET nao aplicado: config.xfs ja e do jogador (marcado, nao volta a tentar)"); return log; }
                 onde = "no primeiro acesso";
             }
             var maq = maquina();
@@ -221,7 +223,7 @@ public static class PresetGrafico
     public static (Preset Preset, (int W, int H) Resolucao, string Log) Escolher(string clientDir,
         string marcador, Preset? escolha, Func<Maquina> maquina, Func<int, int, bool>? resolucaoOk)
     {
-        var cfg = Path.Combine(clientDir, "config.xfs");
+        var cfg = Path.Combine(clientDir, ConfigPadrao.Arquivo);
         try
         {
             if (!File.Exists(cfg)) return (Preset.Padrao, (0, 0), "config.xfs faltando");
@@ -241,7 +243,7 @@ public static class PresetGrafico
 
     private static string? AplicarEm(string clientDir, byte[] atual, Preset preset, int w, int h)
     {
-        var cfg = Path.Combine(clientDir, "config.xfs");
+        var cfg = Path.Combine(clientDir, ConfigPadrao.Arquivo);
         var novo = Aplicar(atual, Chaves(preset, w, h));
         // The backup is taken from the file on disk right before writing. A second run overwrites
         // the earlier backup.
@@ -263,7 +265,7 @@ public static class PresetGrafico
         if (File.Exists(perfil))
         {
             File.Copy(perfil, perfil + ".antes-preset", true);
-            File.WriteAllText(perfil, Perfil(File.ReadAllText(perfil, System.Text.Encoding.Latin1), preset), System.Text.Encoding.Latin1);
+            File.WriteAllText(perfil, Perfil(File.ReadAllText(perfil, Encoding.Latin1), preset), Encoding.Latin1);
         }
         return null;
     }
@@ -275,9 +277,9 @@ public static class PresetGrafico
         try
         {
             if (!File.Exists(marcador)) return null;
-            using var j = System.Text.Json.JsonDocument.Parse(File.ReadAllText(marcador));
+            using var j = JsonDocument.Parse(File.ReadAllText(marcador));
             var raiz = j.RootElement;
-            string S(string k) => raiz.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString()! : "";
+            string S(string k) => raiz.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
             // A marker with no integer "revisao" dates from before the field existed, so it counts
             // as revision 1.
             var revisao = raiz.TryGetProperty("revisao", out var rv) && rv.TryGetInt32(out var n) ? n : 1;
@@ -295,7 +297,7 @@ public static class PresetGrafico
     {
         // Assumes the marker path has a directory part, because of the null-forgiving operator.
         Directory.CreateDirectory(Path.GetDirectoryName(marcador)!);
-        File.WriteAllText(marcador, System.Text.Json.JsonSerializer.Serialize(
+        File.WriteAllText(marcador, JsonSerializer.Serialize(
             new { preset, motivo, revisao = RevisaoAtual, when = DateTime.Now.ToString("s") }));
     }
 }
