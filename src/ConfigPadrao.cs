@@ -171,7 +171,7 @@ public static class ConfigPadrao
 
       if (fonte is null)
       {
-         log.Add("CHECK config FAIL no player copy and no config.default.xfs with keys");
+         log.Add($"{FalhaConfig} no player copy and no config.default.xfs with keys");
          return log;
       }
 
@@ -192,11 +192,11 @@ public static class ConfigPadrao
             log.Add($"saved resolution {atual.Resolucao} -> chosen {restaurado?.Resolucao}");
          log.Add(restaurado is { TemTeclas: true }
                     ? $"CHECK config OK keys={restaurado.TeclasTeclado} resolution={restaurado.Resolucao}"
-                    : "CHECK config FAIL restored without keys");
+                    : $"{FalhaConfig} restored without keys");
       }
       catch (Exception e)
       {
-         log.Add("CHECK config FAIL config.xfs not saved: " + e.Message);
+         log.Add($"{FalhaConfig} config.xfs not saved: {e.Message}");
       }
 
       return log;
@@ -289,9 +289,9 @@ public static class ConfigPadrao
          var v = U24(b, p);
          // Bit 22 marks a stored piece with a 5-byte header; bit 23 without bit 22 means the
          // compressed size sits in the next three bytes and the header grows to 8.
-         var sem_hdr = (v & 1 << 22) != 0;
+         var armazenado = (v & 1 << 22) != 0;
          var extra = 5;
-         if ((v & 1 << 23) != 0 && !sem_hdr)
+         if ((v & 1 << 23) != 0 && !armazenado)
          {
             v = U24(b, p + 3);
             extra = 8;
@@ -299,7 +299,7 @@ public static class ConfigPadrao
 
          // Only the low 20 bits are the length, so the flag bits never add to the count.
          var n = v & 0xFFFFF;
-         if (sem_hdr)
+         if (armazenado)
             ms.Write(b, p + extra, n);
          else
             ms.Write(Zlib(b, p + extra, n));
