@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -193,9 +192,9 @@ public sealed class BrasasLobo : FrameworkElement
 
         // sin(π·age/life) fades each ember in from 0, to full at half its life, and back to 0, so
         // none pops in or out.
-        foreach (var (b, reta) in _brasas.Select(b => (b, Math.Sin(Math.PI * b[4] / b[5]))))
+        foreach (var b in _brasas)
         {
-            double a = reta, raio = b[6];
+            double a = Math.Sin(Math.PI * b[4] / b[5]), raio = b[6];
             var pt = new Point(b[0], b[1]);
             dc.DrawEllipse(Cor(45 * a, 255, 120, 30), null, pt, raio * 2, raio * 2);   // halo
             dc.DrawEllipse(Cor(230 * a, 255, (byte)(150 + 80 * a), 60), null, pt, raio / 2, raio / 2);
