@@ -19,7 +19,7 @@ public static class Ambiente
         // Null and blank count as local, the same as "localhost", so a config with no ServerHost
         // is labelled LOCAL.
         var h = (host ?? "").Trim();
-        if (h.Length == 0 || h.Equals("localhost", System.StringComparison.OrdinalIgnoreCase))
+        if (h.Length == 0 || h.Equals("localhost", StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
@@ -103,7 +103,7 @@ public static class Ambiente
             {
                 // Keys are compared without regard to case, the way Windows paths are, and the
                 // first match decides.
-                if (!string.Equals(p.Name, rel, System.StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(p.Name, rel, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -116,7 +116,7 @@ public static class Ambiente
                     : null;
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // versao sem integrity.json, ou cache ilegivel:
             // some do rotulo em vez de derrubar o launcher/teste por cache.
@@ -132,9 +132,9 @@ public static class Ambiente
             using FileStream fs = File.OpenRead(arquivo);
             // Reads the whole file on every call; the 12-hex prefix is only a label for the log,
             // not a check.
-            return System.Convert.ToHexString(SHA256.HashData(fs))[..12].ToLowerInvariant();
+            return Convert.ToHexString(SHA256.HashData(fs))[..12].ToLowerInvariant();
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return null;                                 // sumido/travado: no log diz "missing", nao derruba o teste
         }

@@ -208,7 +208,7 @@ public sealed class ClientUpdater
         if (local == m.Version) return new(ListCheck.Same, local, m.Version, "Version " + local + ": no new update");
         // Older is reported only when both versions parse; a version that does not parse is
         // treated as Newer.
-        if (System.Version.TryParse(local, out var l) && System.Version.TryParse(m.Version, out var s) && s < l)
+        if (Version.TryParse(local, out var l) && Version.TryParse(m.Version, out var s) && s < l)
             return new(ListCheck.Older, local, m.Version, $"List {m.Version} is older than the installed {local}: ignored");
         return new(ListCheck.Newer, local, m.Version, $"New version {m.Version} (installed: {(local.Length == 0 ? "none" : local)})");
     }
