@@ -26,7 +26,7 @@ public static class EnvioLogs
 
     // Fica com a cauda de Max caracteres, troca IPs por x.x.x.x e o nome da
     // pasta do usuário do Windows por "_". Vazio ou null vira "".
-    public static string? Limpar(string? texto)
+    public static string Limpar(string? texto)
     {
         if (string.IsNullOrEmpty(texto)) return "";
         // Only the tail is kept. For a 300000-character text, the result is its last 204800
@@ -40,9 +40,9 @@ public static class EnvioLogs
     // clientDir é a pasta do cliente do jogo, de onde saem o wtnet.log e o
     // wtnet.prev.log; launcherLog é o arquivo de log do próprio launcher.
     public static Pacote Montar(string clientDir, string? launcherLog, Dictionary<string, object> dados) => new(
-        Launcher: Limpar(Ler(launcherLog)) ?? "",
-        Wtnet: Limpar(Ler(Path.Combine(clientDir, "wtnet.log"))) ?? "",
-        WtnetPrev: Limpar(Ler(Path.Combine(clientDir, "wtnet.prev.log"))) ?? "",
+        Launcher: Limpar(Ler(launcherLog)),
+        Wtnet: Limpar(Ler(Path.Combine(clientDir, "wtnet.log"))),
+        WtnetPrev: Limpar(Ler(Path.Combine(clientDir, "wtnet.prev.log"))),
         dados);
 
     private static string? Ler(string? arquivo)
